@@ -75,7 +75,7 @@ namespace LaViste {
 			if (string.IsNullOrWhiteSpace(titulo) || titulo.StartsWith("app.laviste.example") || titulo.Trim() == "LaViste") {
 				return NombreConVersion;
 			}
-			int indice = titulo.LastIndexOf("LaViste", StringComparison.Ordinal);
+			int indice = titulo.IndexOf("LaViste", StringComparison.Ordinal);
 			if (indice >= 0) {
 				// The first "LaViste" in the document title is replaced by the name with the
 				// version. For example, "X — LaViste" becomes "X — " followed by NombreConVersion.
@@ -392,7 +392,7 @@ namespace LaViste {
 		// centrada); las pruebas no recuerdan nada y siempre quedan fuera de vista.
 		public static void Restaurar(Form ventana, bool prueba) {
 			// Las medidas son para 96 ppp; se escalan según la densidad de la pantalla.
-			float zoom = ventana.DeviceDpi / 96f;
+			float zoom = ventana.CreateGraphics().DpiX / 96f;
 			// For example, at 144 dpi the minimum is 720×840.
 			ventana.MinimumSize = new Size((int)(480 * zoom), (int)(560 * zoom));
 			if (prueba) {
