@@ -32,16 +32,14 @@ namespace Microsoft.Web.WebView2.Core {
 	}
 
 	public class CoreWebView2Environment {
-		public readonly string CarpetaDeDatos;
 		public readonly CoreWebView2EnvironmentOptions Opciones;
-		CoreWebView2Environment(string carpetaDeDatos, CoreWebView2EnvironmentOptions opciones) {
-			CarpetaDeDatos = carpetaDeDatos;
+		CoreWebView2Environment(CoreWebView2EnvironmentOptions opciones) {
 			Opciones = opciones;
 		}
 		// Como el motor, crea la carpeta de datos; si no puede, el error llega al llamador.
 		public static Task<CoreWebView2Environment> CreateAsync(string carpetaDelNavegador, string carpetaDeDatos, CoreWebView2EnvironmentOptions opciones) {
 			Directory.CreateDirectory(carpetaDeDatos);
-			return Task.FromResult(new CoreWebView2Environment(carpetaDeDatos, opciones));
+			return Task.FromResult(new CoreWebView2Environment(opciones));
 		}
 		public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers) {
 			return new CoreWebView2WebResourceResponse { Content = content, StatusCode = statusCode, ReasonPhrase = reasonPhrase, Headers = headers };
