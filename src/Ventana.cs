@@ -59,11 +59,11 @@ namespace LaViste {
 			Load += async (s, e) => await Iniciar();
 			FormClosing += delegate(object s, FormClosingEventArgs e) {
 				if (!prueba) {
-					// En pantalla completa conviene guardar el tamaño al que se volverá.
+					// En pantalla completa conviene guardar el tamaño y el estado a los que se volverá.
 					Rectangle limites = pantallaCompleta ? limitesPrevios
 						: WindowState == FormWindowState.Normal
 							? Bounds : RestoreBounds;
-					Geometria.Guardar(this, limites);
+					Geometria.Guardar(limites, pantallaCompleta ? estadoPrevio : WindowState);
 				}
 			};
 		}
@@ -424,9 +424,9 @@ namespace LaViste {
 			ventana.Bounds = new Rectangle(area.Left + (area.Width - w) / 2, area.Top + (area.Height - h) / 2, w, h);
 		}
 		// Guarda los límites y si la ventana estaba maximizada, no los límites maximizados.
-		public static void Guardar(Form ventana, Rectangle limites) {
+		public static void Guardar(Rectangle limites, FormWindowState estado) {
 			try {
-				int maximizada = ventana.WindowState == FormWindowState.Maximized ? 1 : 0;
+				int maximizada = estado == FormWindowState.Maximized ? 1 : 0;
 				File.WriteAllText(Archivo, string.Join(";", limites.X, limites.Y, limites.Width, limites.Height, maximizada));
 			} catch (Exception) {
 			}
