@@ -72,7 +72,7 @@ namespace LaViste {
 		static string TituloDeVentana(string titulo) {
 			// A title that starts with the host name, or is just the bare app name, is shown as
 			// the name with the version.
-			if (string.IsNullOrWhiteSpace(titulo) || titulo.StartsWith("app.laviste.example") || titulo.Trim() == "LaViste") {
+			if (string.IsNullOrWhiteSpace(titulo) || titulo.StartsWith(Host) || titulo.Trim() == "LaViste") {
 				return NombreConVersion;
 			}
 			int indice = titulo.IndexOf("LaViste", StringComparison.Ordinal);
@@ -134,7 +134,7 @@ namespace LaViste {
 			await core.AddScriptToExecuteOnDocumentCreatedAsync(Recurso("puente.js"));
 			// The filter and handler are in place before Navigate, so the first request is already
 			// served from disk.
-			core.AddWebResourceRequestedFilter("https://app.laviste.example/*", CoreWebView2WebResourceContext.All);
+			core.AddWebResourceRequestedFilter("https://" + Host + "/*", CoreWebView2WebResourceContext.All);
 			core.WebResourceRequested += ServirArchivo;
 			core.NavigationStarting += delegate(object s, CoreWebView2NavigationStartingEventArgs e) {
 				if (!EsPropia(e.Uri)) { // Lo ajeno (YouTube, enlaces…) se abre fuera: el programa no debe salirse de su dominio.
