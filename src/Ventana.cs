@@ -392,7 +392,7 @@ namespace LaViste {
 		// centrada); las pruebas no recuerdan nada y siempre quedan fuera de vista.
 		public static void Restaurar(Form ventana, bool prueba) {
 			// Las medidas son para 96 ppp; se escalan según la densidad de la pantalla.
-			float zoom = ventana.CreateGraphics().DpiX / 96f;
+			float zoom = Graphics.FromHwnd(IntPtr.Zero).DpiX / 96f;
 			// For example, at 144 dpi the minimum is 720×840.
 			ventana.MinimumSize = new Size((int)(480 * zoom), (int)(560 * zoom));
 			if (prueba) {
